@@ -84,7 +84,7 @@ namespace PeldaLin
                 IXpsFixedPageWriter pageWriter = docWriter.AddFixedPage();
                 // The image part must be added to this page before its URI can be placed in the
                 // page markup.
-                var imageInfo = AddTiffImage(pageWriter, imageFilename);
+                var imageInfo = AddImage(pageWriter, imageFilename);
                 double pageWidth = PageWidth;
                 double pageHeight = PageHeight;
                 double imageWidth = PageWidth;
@@ -181,17 +181,17 @@ namespace PeldaLin
         /// Copies the file bytes unchanged into a new image part. It returns the size and
         /// resolution along with the part URI, which replaces the file path.
         /// </summary>
-        private static ImageInfo AddTiffImage(IXpsFixedPageWriter pageWriter, string imageFilename)
+        private static ImageInfo AddImage(IXpsFixedPageWriter pageWriter, string imageFilename)
         {
             var imageInfo = GetImageInfo(imageFilename);
 
             using (var xpsImage = pageWriter.AddImage(imageInfo.XpsImageType))
             {
-                using (var imageTiffStream = xpsImage.GetStream())
+                using (var imageStream = xpsImage.GetStream())
                 {
                     using (var fileStream = new FileStream(imageFilename, FileMode.Open, FileAccess.Read))
                     {
-                        CopyStream(fileStream, imageTiffStream);
+                        CopyStream(fileStream, imageStream);
                         xpsImage.Commit();
                         imageInfo.Uri = xpsImage.Uri.ToString();
                         return imageInfo;
