@@ -258,7 +258,7 @@ namespace PeldaLin
             return imageCodecs.FirstOrDefault(t => t.FormatID == image.RawFormat.Guid);
         }
 
-        private static void CopyStream(Stream srcStream, Stream dstSteam)
+        private static void CopyStream(Stream srcStream, Stream dstStream)
         {
             // The file is copied in 1 MiB chunks.
             var bufferSize = (1 << 20);
@@ -270,7 +270,7 @@ namespace PeldaLin
                 // The return value of Read is ignored. The loop assumes each call fills the
                 // requested count.
                 srcStream.Read(buffer, 0, (int)readSize);
-                dstSteam.Write(buffer, 0, (int)readSize);
+                dstStream.Write(buffer, 0, (int)readSize);
                 length -= readSize;
             }
         }
