@@ -8,7 +8,6 @@ using System.IO.Packaging;
 using System.Linq;
 using System.Printing;
 using System.Windows.Xps.Packaging;
-using System.Xml;
 
 namespace PeldaLin
 {
@@ -146,16 +145,15 @@ namespace PeldaLin
                         "    <Path Fill=\"{{StaticResource b0}}\" RenderTransform=\"1, 0, 0, 1, 0, 0\" Data=\"F0 M 0, 0 L {3}, 0 {3}, {4} 0, {4}Z\"/>\r\n" +
                         "  </Canvas>\r\n" +
                         "</FixedPage>",
-                        (float) imageInfo.Width*96d/imageInfo.HorizontalResolution,
-                        (float) imageInfo.Height*96d/imageInfo.VerticalResolution,
+                        imageInfo.Width*96d/imageInfo.HorizontalResolution,
+                        imageInfo.Height*96d/imageInfo.VerticalResolution,
                         imageInfo.Uri,
                         pageWidth, pageHeight,
                         widthRect, heightRect,
                         rectX, rectY);
 
-                XmlWriter writer = pageWriter.XmlWriter;
                 // The markup is written raw, so it must be a complete, well-formed FixedPage.
-                writer.WriteRaw(xml);
+                pageWriter.XmlWriter.WriteRaw(xml);
                 // The print ticket repeats the page size and sets landscape whenever width is
                 // greater than height.
                 pageWriter.PrintTicket = new PrintTicket
@@ -239,7 +237,7 @@ namespace PeldaLin
                             image.RawFormat.Guid, imageFilename));
                 }
 
-                var imageInfo = new ImageInfo
+                return new ImageInfo
                 {
                     XpsImageType = xpsImageType,
                     Width = image.Size.Width,
@@ -248,14 +246,12 @@ namespace PeldaLin
                     VerticalResolution = image.VerticalResolution,
                     Uri = imageFilename
                 };
-                return imageInfo;
             }
         }
 
         private static ImageCodecInfo GetImageCodecInfo(Image image)
         {
-            var imageCodecs = ImageCodecInfo.GetImageEncoders();
-            return imageCodecs.FirstOrDefault(t => t.FormatID == image.RawFormat.Guid);
+            return ImageCodecInfo.GetImageEncoders().FirstOrDefault(t => t.FormatID == image.RawFormat.Guid);
         }
 
         private static void CopyStream(Stream srcStream, Stream dstStream)
